@@ -1,0 +1,30 @@
+namespace AlviDex;
+
+
+/// # Types.swift
+///
+/// The SOLRODOR Platform data model. Every type mirrors the serializer, camelCase,
+/// in `osrplatformrouter/src/lib/api.js`. Provider-owned fields
+/// pass through as-is and must not be rewritten.
+///
+/// `null` and "not set" are the same thing on the wire until it says otherwise.
+public sealed record ConversationRef {
+    private readonly string _Id;
+
+    public ConversationRef(string Id) {
+        _Id = Id;
+    }
+
+    public string Id {
+        get {
+            return _Id;
+        }
+        init {
+            _Id = value;
+        }
+    }
+
+    public void Deconstruct(out string Id) {
+        Id = this.Id;
+    }
+}
