@@ -293,8 +293,8 @@ internal sealed class SettingsWindow : Window
     private void ResetToHosted()
     {
         var c = _model.Settings.Copy();
-        c.PlatformUrl = "https://hosted.example";
-        c.ApiPrefix = "/api/v1";
+        c.PlatformUrl = Brand.HostedUrl;
+        c.ApiPrefix = Brand.DefaultApiPrefix;
         c.Tenant = "";
         _model.Save(c);
         // No pinned router means the workspace the router belonged to is no longer the one in use.

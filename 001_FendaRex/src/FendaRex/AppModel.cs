@@ -82,8 +82,8 @@ internal sealed class AppModel : Observable
         // let the managed file (if any) still win.
         if (License.OnPremBlocked(settings, license, managed) is not null)
         {
-            settings.PlatformUrl = "https://fendarex.example";
-            settings.ApiPrefix = "/api/v1";
+            settings.PlatformUrl = Brand.HostedUrl;
+            settings.ApiPrefix = Brand.DefaultApiPrefix;
             settings.Tenant = "";
             try { Store.Save(settings); } catch (IOException) { }
             current = Store.Current();

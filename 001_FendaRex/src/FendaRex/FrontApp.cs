@@ -47,10 +47,10 @@ internal sealed record FrontApp(string Name, string Process, uint Pid, nint Hwnd
     public WritingSurface Surface => Kind switch
     {
         AppKind.Chat => WritingSurface.Chat,
-        AppKind.Mail => WritingSurface.Email,
+        AppKind.Mail => WritingSurface.Mail,
         AppKind.Office or AppKind.Notes => WritingSurface.Document,
         AppKind.Terminal or AppKind.Editor => WritingSurface.Code,
-        AppKind.Ai => WritingSurface.Prompt,
+        AppKind.Ai => WritingSurface.AiPrompt,
         _ => WritingSurface.Generic,
     };
 }

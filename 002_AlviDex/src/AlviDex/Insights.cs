@@ -119,6 +119,11 @@ public static class Insights
         return result.ToString();
     }
 
+    /// The edits that swap every match of these types for its placeholder,
+    /// the same placeholders Verdicts.RedactPii writes.
+    public static List<TextEdit> RedactionEdits(string text, List<PiiType> types) =>
+        Verdicts.Edits(text, Verdicts.FindPii(text).Where(f => types.Contains(f.Type)));
+
     /// The ALL-CAPS share counts WORDS, not letters: a sentence that
     /// happens to contain one acronym never reads as shouting.
     internal static string? ShoutingTitle(string text)

@@ -20,7 +20,7 @@ public sealed record License(Workspace Workspace, string? Email, DateTimeOffset 
 
     /// <summary>Whether the address and prefix point at the hosted router.</summary>
     public static bool IsHostedRouter(string platformUrl, string apiPrefix) =>
-        platformUrl.TrimEnd('/') == "https://platform.example" && apiPrefix == "/api/v1";
+        platformUrl.TrimEnd('/') == Brand.HostedUrl && apiPrefix == Brand.DefaultApiPrefix;
 
     /// <summary>Held only while signed in: the edition lapses on sign-out.</summary>
     public static License? From(Settings settings, AuthState? auth, DateTimeOffset? now = null) =>

@@ -7,8 +7,8 @@ namespace AlviDex;
 /// </summary>
 public sealed record Settings
 {
-    public string PlatformUrl { get; set; } = "https://fendarex.ai";
-    public string ApiPrefix { get; set; } = "/api/v1";
+    public string PlatformUrl { get; set; } = Brand.HostedUrl;
+    public string ApiPrefix { get; set; } = Brand.DefaultApiPrefix;
     public string Tenant { get; set; } = "";
 
     /// <summary><c>local</c> or <c>quote</c>.</summary>

@@ -54,7 +54,7 @@ public sealed record UsageReport(
 
     internal static UsageSlice Slice(JsonObject r, string key, string fallback) =>
         new(
-            Key: Json.Str(r, key) ?? fallback,
+            Id: Json.Str(r, key) ?? fallback,
             Requests: (int)(Json.Num(r, "requests") ?? 0),
             Ok: (int)(Json.Num(r, "ok") ?? 0),
             Tokens: (int)(Json.Num(r, "tokens") ?? 0),

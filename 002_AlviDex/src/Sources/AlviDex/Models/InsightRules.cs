@@ -13,7 +13,7 @@ public sealed record Insight(
     string Detail,
     Insight.InsightAction Action)
 {
-    public enum InsightKind { Secret, Privacy, Tone, Length, Intent, Cost }
+    public enum InsightKind { Secret, Privacy, Tone, Length, Intent, Cost, SecretReturned, DisabledUse, Readability, Route, Injection, Swap, Pipeline }
 
     /// What applying a card does (the sheet renders the label; Ask inserts the
     /// canned prompt into the composer).

@@ -100,13 +100,13 @@ public sealed class Store
     public JsonNode? ManagedDocument() => ReadJson(ManagedPath);
 
     /// Personal settings with managed governance applied, plus the governed keys.
-    public (Settings Settings, List<string> ManagedKeys) Current() =>
+    public (Settings Merged, List<string> Managed) Current() =>
         Settings.ManagedOverlay(ManagedDocument(), PersonalSettings());
 
     public void Save(Settings settings)
     {
         // Managed keys keep their personal values; only unmanaged ones are overwritten.
-        var managedKeys = Settings.ManagedOverlay(ManagedDocument(), Settings.Default).ManagedKeys;
+        var managedKeys = Settings.ManagedOverlay(ManagedDocument(), Settings.Default).Applied;
         var toWrite = settings.Copy();
         var personal = PersonalSettings();
         if (managedKeys.Contains("platformUrl")) toWrite.PlatformUrl = personal.PlatformUrl;
