@@ -468,7 +468,7 @@ internal sealed class SettingsWindow : Window
             _updateButton.Visibility = center.Action.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             var update = center.Kind switch
             {
-                InstallKind.MachineWide => "Installed for every account: installing an update asks for an administrator's approval.",
+                InstallKind.Machine => "Installed for every account: installing an update asks for an administrator's approval.",
                 InstallKind.Portable => "This is the portable exe: a newer build is downloaded beside it and shown, never swapped under the running program.",
                 _ => "Installed for your account: an update installs in a few seconds and starts the app again.",
             };

@@ -38,6 +38,9 @@ public sealed record Settings
     /// </summary>
     public bool AutoUpdate { get; set; } = true;
 
+    /// <summary>When the update feed was last read (this run only).</summary>
+    public DateTimeOffset? LastUpdateCheck { get; set; }
+
     public int SchemaVersion { get; set; } = 1;
 
     public const int CurrentSchemaVersion = 1;
