@@ -245,10 +245,10 @@ internal sealed class SettingsWindow : Window
                 c.ApiPrefix = prefix.SelectedIndex == 1 ? "" : "/api/v1";
                 c.Tenant = tenant.Text.Trim();
                 var valid = Uri.TryCreate(c.PlatformUrl, UriKind.Absolute, out var uri) && uri.Host.Length > 0 && uri.Scheme is "http" or "https";
-                var error = valid ? _model.Save(c) : new PlatformError(PlatformError.ErrorCode.BadResponse, "Enter the router's full address, starting with http:// or https://.", 0, null);
+                var error = valid ? _model.Save(c) : new PlatformError(PlatformError.ErrorCode.Validation, "Enter the router's full address, starting with http:// or https://.", 0, null);
                 if (error is not null)
                 {
-                    routerError.Content = Fx.M(Ui.ErrorBanner(error, error.Code == PlatformError.ErrorCode.DisallowedByWorkspace ? ResetToHosted : null), 0, 8, 0, 0);
+                    routerError.Content = Fx.M(Ui.ErrorBanner(error, error.Code == PlatformError.ErrorCode.OnPremRequired ? ResetToHosted : null), 0, 8, 0, 0);
                     return;
                 }
                 // You are checked against the router you just said, on its next request.
@@ -313,7 +313,7 @@ internal sealed class SettingsWindow : Window
             Ui.SettingRow("Prefer", "What the router optimises for; the bar's menu changes it too.",
                 Ui.Combo(Objective.Presets.Select(p => (p.Label, p.Label)), s.Objective.PresetLabel, l =>
                 {
-                    if (Objective.Presets.FirstOrDefault(p => p.Label == l) is { Value: { } v }) _model.Update(x => x.Objective = v);
+                    if (Objective.Presets.FirstOrDefault(p => p.Label == l) is { Vector: { } v }) _model.Update(x => x.Objective = v);
                 }, 170), false),
             Ui.SettingRow("Appearance", null,
                 Ui.Combo(new[] { ("System", "system"), ("Light", "light"), ("Dark", "dark") }, s.Theme, v => _model.Update(x => x.Theme = v), 170), false),

@@ -441,10 +441,10 @@ sealed class BarWindow : Window
         if (verdict.Tokens > 0) Add(Ui.Chip("~" + Format.Count(verdict.Tokens) + " tokens", Ui.Tone.Plain, null, true));
         if (verdict.Sentence is { } sentence)
         {
-            Add(Fx.Id(Ui.Chip(sentence, verdict.HasSecret ? Ui.Tone.Warn : Ui.Tone.Neutral, verdict.HasSecret ? "\uE8D7" : "\uE7B3"), "verdict"));
+            Add(Fx.Id(Ui.Chip(sentence, verdict.HasSecret ? Ui.Tone.Warn : Ui.Tone.Plain, verdict.HasSecret ? "\uE8D7" : "\uE7B3"), "verdict"));
             Add(Fx.Named(Fx.Id(Ui.LinkButton("Redact", RedactDraft), "redact"), "Redact the personal data"));
         }
-        if (!_model.IsSignedIn && verdict.Tokens > 0) Add(Ui.Chip("Checked here · sign in to send", icon: "\uE72E"));
+        if (!_model.IsSignedIn && verdict.Tokens > 0) Add(Ui.Chip("Checked here · sign in to send", glyph: "\uE72E"));
         if (Session.Streaming && Session.Target is { } t) Add(Fx.Id(Ui.Chip("Answering with " + t, Ui.Tone.Balanced, "\uE950", true), "target"));
 
         row.Visibility = row.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -515,7 +515,7 @@ sealed class BarWindow : Window
                 if (Session.Thinking.Length > 0 && m.Id == Session.LastAnswer?.Id)
                     block.Children.Add(new Expander
                     {
-                        Header = Ui.Text("Reasoning", 12, features: Ui.Secondary),
+                        Header = Ui.Text("Reasoning", 12, brush: Ui.Secondary),
                         Content = Fx.M(Ui.Caption(Session.Thinking, true), 0, 4, 0, 4),
                         IsExpanded = false,
                     });
@@ -555,7 +555,7 @@ sealed class BarWindow : Window
     {
         var left = new StackPanel { Orientation = Orientation.Horizontal };
         left.Children.Add(Fx.Id(Ui.Button("Copy", CopyAnswer, icon: "\uE8C8", tooltip: "Copy the answer (Ctrl+Shift+C)"), "copy"));
-        if (FrontApp is { Kind: not FrontKind.Native } front)
+        if (FrontApp is { Kind: not AppKind.None } front)
             left.Children.Add(Fx.Id(Fx.M(Ui.Button("Paste into " + front.Name, PasteAnswer, primary: true, icon: "\uE77F", tooltip: "Put the answer where the cursor was (Ctrl+Shift+Enter)"), 8, 0, 0, 0), "paste"));
         var right = new StackPanel { Orientation = Orientation.Horizontal };
         if (Session.LastConversation is { } info)
@@ -579,7 +579,7 @@ sealed class BarWindow : Window
         var list = new StackPanel();
         foreach (var t in _model.History)
         {
-            var row = Ui.Split(Ui.Text(t.Title, 13), Ui.Text(Relative(t.UpdatedAt), 11, features: Ui.Secondary), 8);
+            var row = Ui.Split(Ui.Text(t.Title, 13), Ui.Text(Relative(t.UpdatedAt), 11, brush: Ui.Secondary), 8);
             var b = new Button
             {
                 Content = row,
@@ -595,8 +595,8 @@ sealed class BarWindow : Window
 
     private UIElement Footer()
     {
-        var left = Ui.Row(Ui.Dot(_model.IsSignedIn ? Ui.Success : Ui.Tertiary), Fx.Id(Ui.Text(_model.RouterLabel, 11, features: Ui.Secondary), "router"));
-        var right = Ui.Text("Enter to send · Esc to step back · " + Hotkey.Named(_model.Settings.Shortcut).Label, 11, features: Ui.Tertiary);
+        var left = Ui.Row(Ui.Dot(_model.IsSignedIn ? Ui.Success : Ui.Tertiary), Fx.Id(Ui.Text(_model.RouterLabel, 11, brush: Ui.Secondary), "router"));
+        var right = Ui.Text("Enter to send · Esc to step back · " + Hotkey.Named(_model.Settings.Shortcut).Label, 11, brush: Ui.Tertiary);
         return Fx.M(Ui.Split(left, right, 8), 14, 0, 14, 10);
     }
 
@@ -607,13 +607,13 @@ sealed class BarWindow : Window
     /// </summary>
     private Action? ErrorAction(PlatformError e) => e.Code switch
     {
-        PlatformError.ErrorCode.Auth or PlatformError.ErrorCode.NoPat => () =>
+        PlatformError.ErrorCode.Authentication or PlatformError.ErrorCode.OnPremRequired => () =>
         {
             HideBar();
             App.Current?.ShowSettings("workspace");
         },
-        PlatformError.ErrorCode.TooMany or PlatformError.ErrorCode.QuotaExceeded or
-            PlatformError.ErrorCode.Transport or PlatformError.ErrorCode.BackendError =>
+        PlatformError.ErrorCode.RateLimit or PlatformError.ErrorCode.Upstream or
+            PlatformError.ErrorCode.Network or PlatformError.ErrorCode.Server =>
             () =>
             {
                 if (Session.Messages.LastOrDefault(m => m.Role == "user") is { } q) Session.Draft = q.Content;

@@ -116,7 +116,7 @@ internal sealed class AppModel : Observable
         var blocked = License.OnPremBlocked(settings, License, _managedKeys);
         if (blocked is not null && !settings.IsHostedRouter &&
             (settings.PlatformUrl != Settings.PlatformUrl || settings.ApiPrefix != Settings.ApiPrefix))
-            return new PlatformError(PlatformError.ErrorCode.Rejected, blocked);
+            return new PlatformError(PlatformError.ErrorCode.OnPremRequired, blocked);
         try { Store.Save(settings); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { return new PlatformError(PlatformError.ErrorCode.Storage, $"Settings could not be saved: {ex.Message}"); }
@@ -149,7 +149,7 @@ internal sealed class AppModel : Observable
         {
             var licence = AlviDex.License.From(Settings, auth);
             if (licence is not null) { Secrets.WriteLicense(licence); License = licence; }
-            else { Secrets.Delete(SecretStore.Item.Licence); License = null; }
+            else { Secrets.Delete(SecretStore.Item.License); License = null; }
         }
         Activity.Configure(Settings, auth.ApiKey);
         IslandCenter.Shared.Post(new IslandEvent.SignedIn(auth.Label));
@@ -158,7 +158,7 @@ internal sealed class AppModel : Observable
 
     public void SignOut()
     {
-        Secrets.Delete(SecretStore.Item.Credentials);
+        Secrets.Delete(SecretStore.Item.Auth);
         Auth = null;
         Models = new();
         Usage = null;
@@ -172,7 +172,7 @@ internal sealed class AppModel : Observable
     {
         var blocked = OnPremBlocked;
         if (blocked is not null)
-            throw new PlatformError(PlatformError.ErrorCode.Rejected, blocked);
+            throw new PlatformError(PlatformError.ErrorCode.OnPremRequired, blocked);
         var auth = await Client.DescribeToken(token.Trim());
         UseAuth(auth);
     }

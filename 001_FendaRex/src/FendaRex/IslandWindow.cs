@@ -386,7 +386,7 @@ sealed class IslandWindow : Window
                 yield return Row("\uE73E", done.Decision.Summary, done.Preview, Ui.Success);
                 var acts = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
                 acts.Children.Add(IslandButton("Copy answer", "\uE8C8", delegate { Ui.Copy(_bar.Session.LastAnswer?.Content ?? done.Preview); IslandCenter.Shared.Post(new IslandEvent.Notice("Copied", "\uE8C8")); }));
-                if (_bar.FrontApp is { Kind: not AppTarget.Kinds.None } target)
+                if (_bar.FrontApp is { Kind: not AppKind.None } target)
                     acts.Children.Add(IslandButton("Paste into " + target.Name, "\uE77F", PasteAnswer_, prominent: true).M(left: 8));
                 yield return acts;
                 yield break;

@@ -106,7 +106,7 @@ internal sealed class Assistant : Observable {
         if (field is not { } f) return (false, "no field");
         if (f.App.Pid == ownPid) return (false, "own window");
         if (f.Secure) return (false, "password field");
-        if (f.App.Kind == AppKind.Shell) return (false, "terminal");
+        if (f.App.Kind == AppKind.Terminal) return (false, "terminal");
         var name = f.App.Name.ToLowerInvariant();
         if (settings.AppRules.TryGetValue(name, out var perApp)) {
             if (!perApp) return (false, $"{f.App.Name} is off");

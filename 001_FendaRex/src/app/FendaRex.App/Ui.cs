@@ -61,19 +61,19 @@ static class Ui
     };
 
 
-    public static Button Button(string text, Action action, bool prominent = false, string? glyph = null, string? tip = null)
+    public static Button Button(string text, Action action, bool primary = false, string? icon = null, string? tooltip = null)
     {
         var b = new Button { Padding = new Thickness(12, 5, 12, 6), MinHeight = 30, VerticalAlignment = VerticalAlignment.Center };
-        if (glyph is null) b.Content = text;
+        if (icon is null) b.Content = text;
         else
         {
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
-            panel.Children.Add(Icon(glyph, 13, prominent ? Brushes.White : Primary));
+            panel.Children.Add(Icon(icon, 13, primary ? Brushes.White : Primary));
             if (text.Length > 0) panel.Children.Add(new TextBlock { Text = text, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
             b.Content = panel;
         }
-        if (prominent) b.SetResourceReference(FrameworkElement.StyleProperty, "AccentButtonStyle");
-        if (tip is not null) b.ToolTip = tip;
+        if (primary) b.SetResourceReference(FrameworkElement.StyleProperty, "AccentButtonStyle");
+        if (tooltip is not null) b.ToolTip = tooltip;
         b.Click += (_, _) => action();
         return b;
     }

@@ -60,6 +60,10 @@ public sealed class PlatformError : Exception {
         /// The user stopped an in-flight stream.
         /// </summary>
         Cancelled,
+        /// <summary>
+        /// A settings file could not be written.
+        /// </summary>
+        Storage,
     }
 
     public ErrorCode Code {

@@ -147,8 +147,8 @@ sealed class BadgeWindow : Window
                     : a.Auto ? $"{a.Count} fixed"
                     : a.Count == 0 ? "Undone"
                     : a.Outcome == EditOutcome.Pasted ? "Pasted" : "Fixed";
-                body.Children.Add(Ui.Text(label, 12, color: Ui.Secondary).M(6, 0, 0, 0));
-                if (_a.CanUndo) body.Children.Add(Ui.LinkButton("Undo", _a.Undo));
+                body.Children.Add(Ui.Text(label, 12, brush: Ui.Secondary).M(6, 0, 0, 0));
+                if (_a.CanUndo) body.Children.Add(Ui.LinkButton("Undo", () => _a.Undo()));
                 break;
             default:
                 body.Children.Add(Ui.Dot(Tint, 8));
@@ -180,7 +180,7 @@ sealed class BadgeWindow : Window
         head.Children.Add(Ui.Text(hasItems ? $"{_a.ItemCount} suggestion{(_a.ItemCount == 1 ? "" : "s")}" : "All fixed",
             12, FontWeights.SemiBold).M(8, 0, 0, 0));
         if (_a.Field is { } ff)
-            head.Children.Add(Ui.Text("· " + ff.App.Name, 12, color: Ui.Secondary).M(4, 0, 0, 0));
+            head.Children.Add(Ui.Text("· " + ff.App.Name, 12, brush: Ui.Secondary).M(4, 0, 0, 0));
         var more = Ui.IconButton("\uE712", "More", () => { });
         var moreMenu = new ContextMenu();
         if (_a.Field is { } app)
@@ -219,9 +219,9 @@ sealed class BadgeWindow : Window
 
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 10, 12, 10) };
         if (_a.Findings.Any(x => x.Replacement != null))
-            bar.Children.Add(Ui.Button("Fix all", _a.ApplyAll, primary: true));
+            bar.Children.Add(Ui.Button("Fix all", () => _a.ApplyAll(), primary: true));
         var improve = Ui.Button("Improve with AI", _a.Improve,
-            icon: "\uE945", tip: "Send the text to the router and put the answer back into the field");
+            icon: "\uE945", tooltip: "Send the text to the router and put the answer back into the field");
         improve.Margin = new Thickness(bar.Children.Count > 0 ? 8 : 0, 0, 0, 0);
         bar.Children.Add(improve);
         var trailing = new StackPanel
@@ -230,7 +230,7 @@ sealed class BadgeWindow : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
             Margin = new Thickness(0, 0, 12, 0)
         };
-        if (_a.CanUndo) trailing.Children.Add(Ui.LinkButton("Undo", _a.Undo, Ui.Secondary));
+        if (_a.CanUndo) trailing.Children.Add(Ui.LinkButton("Undo", () => _a.Undo(), Ui.Secondary));
         stack.Children.Add(Ui.Split(bar, trailing, 8));
         return stack;
     }
@@ -262,7 +262,7 @@ sealed class BadgeWindow : Window
             : Ui.Icon(InsightGlyph(i.Kind), 12, InsightBrush(i.Kind)).Top().M(0, 3, 0, 0);
         grid.Children.Add(icon);
         var text = Ui.Stack(Orientation.Vertical, 2,
-            Ui.Text(i.Title, 13, FontWeights.Medium, trims: true),
+            Ui.Text(i.Title, 13, FontWeights.Medium, wrap: false),
             Ui.Caption(i.Detail, wrap: true));
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);

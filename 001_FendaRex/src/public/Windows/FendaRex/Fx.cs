@@ -6,7 +6,7 @@ namespace FendaRex;
 /// <summary>Small fluent helpers so the view code reads in one direction.</summary>
 static class Fx
 {
-    public static T M<T>(this T e, double left, double top, double right, double bottom)
+    public static T M<T>(this T e, double left = 0, double top = 0, double right = 0, double bottom = 0)
         where T : FrameworkElement
     {
         e.Margin = new Thickness(left, top, right, bottom);
