@@ -52,11 +52,12 @@ public class SettingsTests : IDisposable
         Assert.Equal("", personal.Tenant);
         Assert.Equal("light", personal.Theme);
 
-        var thread = new LocalThread { Title = "Q", ConversationId = "c1", Messages = [new Message { Role = "assistant", Content = "A", Decision = new Decision { Target = "m1" } }] };
+        var thread = new LocalThread { Title = "Q", ConversationId = "c1", Messages = [new Message { Role = "assistant", Content = "A", Decision = new Decision { Target = "m1", Conversation = new ConversationInfo("c1", Remembered: [new Remembered("fact", "Rex")]) } }] };
         store.SaveHistory([thread, new LocalThread(), new LocalThread()], keep: 2);
         var history = store.History();
         Assert.Equal(2, history.Count);
         Assert.Equal(("Q", "c1", "A", "m1"), (history[0].Title, history[0].ConversationId, history[0].Messages[0].Content, history[0].Messages[0].Decision!.Target));
+        Assert.Equal("Rex", history[0].Messages[0].Decision!.Conversation!.Remembered![0].Content);
     }
 
     [Fact]

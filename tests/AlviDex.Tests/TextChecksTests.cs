@@ -60,6 +60,7 @@ public class TextChecksTests
         Assert.Equal(["capital", "a-an", "spacing", "capital", "apostrophe", "typo", "repeat", "punctuation"], found.Select(f => f.Rule));
         Assert.Equal("I think it is an honest mistake. don't worry about the the report!!", Writing.Apply(text, Writing.Merge(found, [], [])));
 
+        Assert.Equal(["a-an"], Writing.Check("A apple fell. Plan A is fine.", new Writing.Options(false, false, 0)).Select(f => f.Rule));
         var quiet = Writing.Check(text, new Writing.Options(true, true, 0));
         Assert.DoesNotContain(quiet, f => f.Rule is "capital" or "capital-i" or "typo");
 

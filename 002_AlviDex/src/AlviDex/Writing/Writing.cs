@@ -84,6 +84,8 @@ public static class Writing
         foreach (Match m in Article.Matches(text))
         {
             var article = m.Groups[1].Value;
+            var before = text[..m.Index].TrimEnd();
+            if (article == "A" && before.Length > 0 && !".!?".Contains(before[^1])) continue;   // "plan A is": a name, not an article
             var next = m.Groups[2].Value.ToLowerInvariant();
             var vowelSound = ("aeiou".Contains(next[0]) && !ConsonantSound.Any(next.StartsWith)) || SilentH.Any(next.StartsWith);
             var wanted = vowelSound ? "an" : "a";
