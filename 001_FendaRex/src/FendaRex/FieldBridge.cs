@@ -48,11 +48,6 @@ internal static class FieldBridge
             var hasText = false;
             if (!current.IsPassword)
             {
-                if (element.TryGetCurrentPattern(ValuePattern.Pattern, out var v) && v is ValuePattern value)
-                {
-                    text = value.Current.Value ?? "";
-                    canSet = !value.Current.IsReadOnly;
-                }
                 if (element.TryGetCurrentPattern(TextPattern.Pattern, out var t) && t is TextPattern pattern)
                 {
                     hasText = true;
@@ -60,6 +55,11 @@ internal static class FieldBridge
                     if (pattern.GetSelection() is { Length: > 0 } selection
                         && selection[^1].GetBoundingRectangles() is { Length: > 0 } caret)
                         frame = caret[^1];
+                }
+                if (element.TryGetCurrentPattern(ValuePattern.Pattern, out var v) && v is ValuePattern value)
+                {
+                    if (!hasText) text = value.Current.Value ?? "";   // the text range is bounded; the value is not
+                    canSet = !value.Current.IsReadOnly;
                 }
             }
             return new FocusedField
