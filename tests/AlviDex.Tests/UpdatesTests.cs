@@ -10,6 +10,7 @@ public class UpdatesTests
 
     static string Manifest(string version, string? channel = null) => $$"""
         {"version":"{{version}}"{{(channel is null ? "" : $",\"channel\":\"{channel}\"")}},"artifacts":[
+          {"name":"FendaRex-x64.msi","os":"windows","arch":"x64","size":1500000,"sha256":"{{Sha}}"},
           {"name":"FendaRex-setup-x64.exe","os":"windows","arch":"x64","size":1500000,"sha256":"{{Sha}}"},
           {"name":"FendaRex-x64.exe","os":"windows","arch":"x64","portable":true,"size":2048,"sha256":"{{Sha}}"},
           {"name":"FendaRex-arm64.exe","os":"windows","arch":"arm64","size":10,"sha256":"{{Sha}}"},
@@ -18,7 +19,7 @@ public class UpdatesTests
         """;
 
     [Fact]
-    public void ANewerStableBuildIsChosenAsInstallerOrPortable()
+    public void ANewerStableBuildIsChosenAsTheExeInstallerOrPortable()
     {
         var installer = Updates.Decide("2.1.0", Manifest("2.2.0"), null, "x64", portable: false, Feed).Update!;
         Assert.Equal(("2.2.0", "FendaRex-setup-x64.exe", "1.4 MB"), (installer.Version, installer.File.Name, installer.SizeLabel));

@@ -49,7 +49,7 @@ internal sealed class ChatSession : Observable
         var question = text.Trim();
         var user = new Message { Role = "user", Content = context is null ? question : question + "\n\n" + context };
         var answer = new Message { Role = "assistant" };
-        var turns = Messages.Append(user).Select(m => (m.Role, m.Content)).ToList();
+        var turns = Messages.Append(user).Where(m => m.Content.Length > 0).Select(m => (m.Role, m.Content)).ToList();
         Messages.Add(user);
         Messages.Add(answer);
         if (_thread.Title.Length == 0) _thread.Title = question.Length > 60 ? question[..60] + "…" : question;
@@ -117,6 +117,7 @@ internal sealed class ChatSession : Observable
     /// <summary>Stops the answer; what arrived so far stays.</summary>
     public void Stop()
     {
+        if (Streaming) IslandCenter.Shared.Post(new IslandEvent.Notice("Stopped", "\uE71A"));
         _cts?.Cancel();
         _cts = null;
         Streaming = false;
@@ -126,6 +127,7 @@ internal sealed class ChatSession : Observable
     /// <summary>A new chat.</summary>
     public void Reset()
     {
+        if (Streaming) IslandCenter.Shared.Post(new IslandEvent.Notice("Stopped", "\uE71A"));
         _cts?.Cancel();
         _cts = null;
         _thread = new LocalThread();

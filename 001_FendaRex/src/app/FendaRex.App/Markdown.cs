@@ -13,7 +13,7 @@ static class Markdown
 {
     static readonly Regex Heading = new(@"^(#{1,6})\s+(.*)$");
     static readonly Regex Bullet = new(@"^\s*[-*+]\s+(.*)$");
-    static readonly Regex Numbered = new(@"^\s*\d+[.)]\s+(.*)$");
+    static readonly Regex Numbered = new(@"^\s*(?<n>\d+)[.)]\s+(.*)$");
     static readonly Regex Inline = new(@"`([^`]+)`|\*\*(.+?)\*\*|__(.+?)__|\*(.+?)\*|(?<!\w)_(.+?)_(?!\w)");
 
     public static UIElement Render(string text)
@@ -49,7 +49,8 @@ static class Markdown
                 var style = bullet.Success ? TextMarkerStyle.Disc : TextMarkerStyle.Decimal;
                 if (list is null || list.MarkerStyle != style)
                 {
-                    list = new List { MarkerStyle = style, Margin = new Thickness(0, 0, 0, 8), Padding = new Thickness(20, 0, 0, 0) };
+                    list = new List { MarkerStyle = style, Margin = new Thickness(0, 0, 0, 8), Padding = new Thickness(20, 0, 0, 0),
+                        StartIndex = int.TryParse(numbered.Groups["n"].Value, out var start) && start > 0 ? start : 1 };
                     doc.Blocks.Add(list);
                 }
                 list.ListItems.Add(new ListItem(Inlines(new Paragraph { Margin = new Thickness(0) }, (bullet.Success ? bullet : numbered).Groups[1].Value)));

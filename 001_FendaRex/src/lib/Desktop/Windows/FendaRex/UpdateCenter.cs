@@ -150,6 +150,7 @@ internal sealed class UpdateCenter : Observable
             if (Update is null || Update.Version != newer.Version)
             {
                 _file = null;
+                IslandCenter.Shared.Post(new IslandEvent.Update(newer.Version));
             }
             Update = newer;
             Phase = _file is not null ? UpdatePhase.Ready : UpdatePhase.Available;

@@ -227,7 +227,7 @@ internal sealed class App : Application
             _tray.DoubleClick += (_, _) => Dispatcher.Invoke(ShowMain);
             // The context menu must reflect state at open time, not at build time.
             var menu = new ContextMenuStrip();
-            menu.Opening += (_, _) => FillTray(menu);
+            menu.Opening += (_, e) => { FillTray(menu); e.Cancel = false; };
             _tray.ContextMenuStrip = menu;
             // Winforms' NotifyIcon does not follow a taskbar palette switch on its
             // own. Re-derive the mark when the personalisation setting changes so

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Windows.Threading;
 using AlviDex;
 
 namespace FendaRex;
@@ -37,7 +38,13 @@ internal static class NotepadProbe
 
             var field = FieldBridge.FocusedField(bridge, Assistant.MaxChars);
             if (field is null) { Console.WriteLine("notepad: no focused field"); return 1; }
-            var outcome = FieldBridge.SetText(Line, field).GetAwaiter().GetResult();
+            // SetText's awaits come back to this STA thread, where the paste may use the clipboard.
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext());
+            var typing = FieldBridge.SetText(Line, field);
+            var frame = new DispatcherFrame();
+            typing.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            Dispatcher.PushFrame(frame);
+            var outcome = typing.GetAwaiter().GetResult();
             Thread.Sleep(300);
             field = FieldBridge.FocusedField(bridge, Assistant.MaxChars);
             if (field is null) { Console.WriteLine("notepad: the field went away"); return 1; }

@@ -57,7 +57,7 @@ public static class Updates
         if (manifest.Channel != wanted || manifest.Version <= running.Value) return new(manifest, null);
         var file = manifest.Files
             .Where(f => f.Os is "windows" or "win" && f.Arch == arch && f.Portable == portable
-                && (portable || f.Ext is "exe" or "msi"))
+                && (portable || f.Ext == "exe"))
             .OrderByDescending(f => f.Native)
             .FirstOrDefault();
         if (file is null) return new(manifest, null);
