@@ -17,6 +17,7 @@ public class TextChecksTests
         Assert.Equal("Mail [email] or call [phone], key [secret]", r.Text);
         Assert.Equal(3, r.Findings.Sum(f => f.Count));
         Assert.Null(new Verdict("Nothing personal here").Sentence);
+        Assert.Equal("Call Sam ([phone]) today or on [phone].", Verdicts.RedactPii("Call Sam (+44 20 7946 0958) today or on +44 20 7946 0959.").Text);
     }
 
     [Fact]
@@ -61,6 +62,7 @@ public class TextChecksTests
         Assert.Equal("I think it is an honest mistake. don't worry about the the report!!", Writing.Apply(text, Writing.Merge(found, [], [])));
 
         Assert.Equal(["a-an"], Writing.Check("A apple fell. Plan A is fine.", new Writing.Options(false, false, 0)).Select(f => f.Rule));
+        Assert.Empty(Writing.Check("We start at 9 a.m. and eat an unimportant snack and a unique cake.", new Writing.Options(false, false, 0)));
         var quiet = Writing.Check(text, new Writing.Options(true, true, 0));
         Assert.DoesNotContain(quiet, f => f.Rule is "capital" or "capital-i" or "typo");
 
@@ -85,6 +87,8 @@ public class TextChecksTests
     {
         Assert.True(Writing.LooksTechnical("var x = 1;\nif (x > 0) {\n  run();\n}"));
         Assert.True(Writing.LooksTechnical("Traceback (most recent call last):\n  boom"));
+        Assert.True(Writing.LooksTechnical("Unhandled exception.\n   at App.Main(String[] args)"));
+        Assert.False(Writing.LooksTechnical("Let's meet tomorrow\nat noon in teh lobby."));
         Assert.True(Writing.LooksTechnical("2026-01-02 10:00:01 ERROR failed\n2026-01-02 10:00:02 INFO retry"));
         Assert.True(Writing.LooksTechnical("<p>Hello</p><b>there</b>"));
         Assert.False(Writing.LooksTechnical("Dear Jo,\nthanks for the notes; see you on Monday.\nBest, Sam"));

@@ -48,7 +48,7 @@ public static class Verdicts
         (PiiType.Iban, new(@"\b[A-Z]{2}\d{2}(?: ?[A-Z0-9]{4}){2,7}(?: ?[A-Z0-9]{1,4})?\b", RegexOptions.Compiled), ValidIban),
         (PiiType.Card, new(@"\b\d(?:[ \-]?\d){12,18}\b", RegexOptions.Compiled), Luhn),
         (PiiType.Ip, new(@"\b(?:(?:25[0-5]|2[0-4]\d|1?\d?\d)\.){3}(?:25[0-5]|2[0-4]\d|1?\d?\d)\b", RegexOptions.Compiled), null),
-        (PiiType.Phone, new(@"(?<![\w.])\+?\(?\d{1,4}\)?(?:[ .\-]?\(?\d{2,4}\)?){2,5}(?![\w.])", RegexOptions.Compiled), s => s.Count(char.IsDigit) is >= 9 and <= 15),
+        (PiiType.Phone, new(@"(?<![\w.])\+?(?:\(\d{1,4}\)|\d{1,4})(?:[ .\-]?(?:\(\d{2,4}\)|\d{2,4})){2,5}(?!\w|\.\d)", RegexOptions.Compiled), s => s.Count(char.IsDigit) is >= 9 and <= 15),
     ];
 
     static readonly Dictionary<PiiType, (string One, string Many, string Placeholder)> Names = new()

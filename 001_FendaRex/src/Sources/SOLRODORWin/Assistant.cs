@@ -148,7 +148,7 @@ internal sealed class Assistant : Observable {
             Expanded = false; CanUndo = false; _undo = null;
             Current = new Status.Idle();
         }
-        Field = field;
+        if (!field.SameControl(Field) || field.Text != Field!.Text || field.Frame != Field.Frame) Field = field;
         Badge.Move(field.Frame);
         if (field.Text != _lastText) {
             var undone = _undo is not null && now - _appliedAt < Settle;

@@ -15,7 +15,7 @@ public static class Writing
     /// <param name="LongSentenceWords">Words past which a sentence is flagged as overlong; 0 is off.</param>
     public sealed record Options(bool IgnoreCapitals, bool IgnoreTypos, int LongSentenceWords);
 
-    static readonly Regex Fence = new(@"```|^\s*(at |File "".*"", line )|Traceback \(most recent call last\)|^\s*<\w+[^>]*>.*</\w+>\s*$",
+    static readonly Regex Fence = new(@"```|^\s*(at \S+\.\S+\(|File "".*"", line )|Traceback \(most recent call last\)|^\s*<\w+[^>]*>.*</\w+>\s*$",
         RegexOptions.Compiled | RegexOptions.Multiline);
     static readonly Regex CodeLine = new(@"^\s*(?:(?:import|using|def|class|function|var|let|const|return|public|private|#include|if \(|for \()\b.*|.*[;{}]\s*$|.*=>.*)$",
         RegexOptions.Compiled);
@@ -23,7 +23,7 @@ public static class Writing
         RegexOptions.Compiled);
     static readonly Regex Tag = new(@"</?[A-Za-z][\w\-]*(?:\s[^<>]*)?/?>", RegexOptions.Compiled);
 
-    static readonly Regex SentenceStart = new(@"(?:^|[.!?]\s+)([a-z])", RegexOptions.Compiled);
+    static readonly Regex SentenceStart = new(@"(?:^|(?<!\b[A-Za-z]\.[A-Za-z])[.!?]\s+)([a-z])", RegexOptions.Compiled);
     static readonly Regex LoneI = new(@"\bi\b(?!\.)", RegexOptions.Compiled);
     static readonly Regex Article = new(@"\b([Aa]n?)\s+([A-Za-z]+)", RegexOptions.Compiled);
     static readonly Regex Repeat = new(@"\b(\w+)(\s+)\1\b", RegexOptions.Compiled | RegexOptions.IgnoreCase);
@@ -50,7 +50,7 @@ public static class Writing
 
     // Words whose first letter misleads: "an hour", "a user".
     static readonly string[] SilentH = ["hour", "honest", "honour", "honor", "heir"];
-    static readonly string[] ConsonantSound = ["uni", "use", "usu", "one", "once", "eu", "ure"];
+    static readonly string[] ConsonantSound = ["uniq", "unit", "union", "unif", "univ", "unicorn", "unison", "use", "usu", "one", "once", "eu", "ure"];
 
     /// <summary>Code, logs, stack traces or markup: text the prose checks would only make noise on.</summary>
     public static bool LooksTechnical(string text)
