@@ -564,7 +564,6 @@ sealed class IslandWindow : Window
 
     void StopThinking()
     {
-        _bar.Session.Stop();
-        IslandCenter.Shared.Post(new IslandEvent.Notice("Stopped", "\uE71A"));
+        _bar.Session.Stop();   // posts the "Stopped" notice
     }
 }
