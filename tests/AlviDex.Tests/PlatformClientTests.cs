@@ -123,6 +123,8 @@ public class PlatformClientTests
         Assert.Equal(PlatformError.ErrorCode.Cancelled, PlatformError.Explain(new OperationCanceledException()).Code);
         var timeout = PlatformError.Explain(new AggregateException(new HttpRequestException("x", new TimeoutException())));
         Assert.Equal((PlatformError.ErrorCode.Network, true), (timeout.Code, timeout.Message.Contains("too long")));
+        var deadline = PlatformError.Explain(new TaskCanceledException("x", new TimeoutException()));   // HttpClient's own timeout
+        Assert.Equal((PlatformError.ErrorCode.Network, "Try again"), (deadline.Code, deadline.Action));
         Assert.Null(PlatformError.ForStatus(422, "").Action);
     }
 
@@ -135,6 +137,8 @@ public class PlatformClientTests
         Assert.Equal(["a\nb"], parser.Feed("ta:a\ndata: b\n\n: comment\n\n"));
         Assert.Empty(parser.Feed("data: tail"));
         Assert.Equal(["tail"], parser.Flush());
+        Assert.Empty(parser.Feed("data: two\r\n\r"));
+        Assert.Equal(["two"], parser.Feed("\n"));
         Assert.Empty(parser.Flush());
     }
 }

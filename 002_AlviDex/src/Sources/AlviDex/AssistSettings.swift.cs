@@ -86,7 +86,7 @@ public sealed record AssistSettings
         if (Json.Str(o, "autopilot") is string ap && ap is "off" or "spelling" or "all")
             settings.Autopilot = ap;
         if (Json.Bool(o, "pasteFallback") is bool pf) settings.PasteFallback = pf;
-        if (o["ignore"] is JsonArray ign) settings.Ignore = ign.Select(n => n?.GetValue<string>()).OfType<string>().ToList();
+        if (o["ignore"] is JsonArray ign) settings.Ignore = ign.Select(n => n?.GetValueKind() == JsonValueKind.String ? n.GetValue<string>() : null).OfType<string>().ToList();
         if (Json.Str(o, "language") is string lang) settings.Language = lang;
         return settings;
     }

@@ -114,6 +114,9 @@ public sealed class PlatformError : Exception {
         switch (error) {
             case PlatformError platform:
                 return platform;
+            case OperationCanceledException { InnerException: TimeoutException }:
+                // `HttpClient`'s own timeout surfaces as a cancellation; it is no stop of the user's.
+                return new PlatformError(ErrorCode.Network, "The router took too long to answer. Check the connection and try again.");
             case OperationCanceledException:
                 return new PlatformError(ErrorCode.Cancelled, "Stopped.");
             case HttpRequestException transport:

@@ -19,7 +19,8 @@ public sealed class SseParser {
     public List<string> Feed(String chunk) {
         // `\r\n` normalizes to `\n` so a single scan handles the terminator; without this,
         // a `\r\n\r\n` wouldn't match the blank-line check and an event would stall forever.
-        _buffer.Append(chunk.Replace("\r\n", "\n", StringComparison.Ordinal));
+        // The whole buffer is normalized, so a pair split across two chunks is caught too.
+        _buffer.Append(chunk).Replace("\r\n", "\n");
 
         var payloads = new List<string>();
         while (true) {
