@@ -492,7 +492,7 @@ internal sealed class SettingsWindow : Window
         var copied = Ui.Button("Copy diagnostics", () => { }, false);
         copied.Click += (_, _) =>
         {
-            Ui.Copy(_model.Diagnostics());
+            if (!Ui.Copy(_model.Diagnostics())) return;
             copied.Content = "Copied";
             _ = Dispatcher.InvokeAsync(async () => { await System.Threading.Tasks.Task.Delay(2000); copied.Content = "Copy diagnostics"; });
         };

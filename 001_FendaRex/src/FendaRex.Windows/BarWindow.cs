@@ -196,9 +196,11 @@ sealed class BarWindow : Window
         HideBar();
     }
 
-    private void Place()
+    private void Place(bool sameScreen = false)
     {
-        var area = Screens.WorkArea(this, Screens.Mouse());
+        var area = sameScreen
+            ? Screens.ToDips(this, System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(this).Handle).WorkingArea)
+            : Screens.WorkArea(this, Screens.Mouse());
         UpdateLayout();
         var height = Math.Max(ActualHeight, 120);
         Left = area.Left + (area.Width - BarWidth) / 2;
@@ -294,7 +296,7 @@ sealed class BarWindow : Window
         // Height auto-grows with content; keep the window anchored near the same screen centre.
         if (!IsVisible) return;
         UpdateLayout();
-        Place();
+        Place(sameScreen: true);
     }
 
     // ---------------------------------------------------------------- rendering

@@ -70,7 +70,12 @@ internal static class BrandMark
         encoder.Save(png);
         png.Position = 0;
         using var raw = new System.Drawing.Bitmap(png);
-        return System.Drawing.Icon.FromHandle(raw.GetHicon());
+        // FromHandle does not own the handle: keep an owned copy and free the original.
+        var handle = raw.GetHicon();
+        using var borrowed = System.Drawing.Icon.FromHandle(handle);
+        var icon = (System.Drawing.Icon)borrowed.Clone();
+        Native.DestroyIcon(handle);
+        return icon;
     }
 
     private static GeometryDrawing Stroke(Geometry g, Brush b, double width) =>

@@ -192,8 +192,8 @@ sealed class IslandWindow : Window
         if (_event is { } e)
         {
             if (e.Linger is not { } linger) { Current = Mode.Compact; Render(); return; }
-            if (DateTimeOffset.UtcNow - IslandCenter.Shared.PostedAt < linger)
-            { Current = Mode.Compact; Render(); return; }
+            if (linger - (DateTimeOffset.UtcNow - IslandCenter.Shared.PostedAt) is var left && left > TimeSpan.Zero)
+            { Current = Mode.Compact; _fold.Interval = left; _fold.Start(); Render(); return; }
         }
         Fold();
     }
@@ -317,6 +317,7 @@ sealed class IslandWindow : Window
         // The thinker has a moving bar on the island as well, so routing reads
         // at a glance even with the window open over something else.
         IslandEvent.Routing or IslandEvent.Answering => new System.Windows.Controls.ProgressBar { IsIndeterminate = true, Width = 28, Height = 3, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center },
+        IslandEvent.Fixed { Outcome: EditOutcome.Failed } or IslandEvent.Redacted { Outcome: EditOutcome.Failed } => WhiteGlyph("\uE7BA", Ui.Warning),
         IslandEvent.Answered or IslandEvent.Fixed or IslandEvent.Redacted or IslandEvent.SignedIn => WhiteGlyph("\uE73E", Ui.Success),
         IslandEvent.Failed => WhiteGlyph("\uE7BA", Ui.Warning),
         IslandEvent.Assistant => WhiteGlyph(Grave ? "\uE7B3" : "\uE8D2", Grave ? Ui.Violet : Ui.Warning),
@@ -385,7 +386,7 @@ sealed class IslandWindow : Window
             case IslandEvent.Answered done:
                 yield return Row("\uE73E", done.Decision.Summary, done.Preview, Ui.Success);
                 var acts = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
-                acts.Children.Add(IslandButton("Copy answer", "\uE8C8", delegate { Ui.Copy(_bar.Session.LastAnswer?.Content ?? done.Preview); IslandCenter.Shared.Post(new IslandEvent.Notice("Copied", "\uE8C8")); }));
+                acts.Children.Add(IslandButton("Copy answer", "\uE8C8", delegate { if (Ui.Copy(_bar.Session.LastAnswer?.Content ?? done.Preview)) IslandCenter.Shared.Post(new IslandEvent.Notice("Copied", "\uE8C8")); }));
                 if (_bar.FrontApp is { Kind: not AppKind.None } target)
                     acts.Children.Add(IslandButton("Paste into " + target.Name, "\uE77F", PasteAnswer_, prominent: true).M(left: 8));
                 yield return acts;
@@ -424,7 +425,11 @@ sealed class IslandWindow : Window
                 yield break;
 
             case IslandEvent.Redacted r:
-                yield return Row("\uE7B3", LineFor(e), $"{r.Count} placeholder{(r.Count == 1 ? "" : "s")} now stand where the data was in {r.App}. Undo puts it back.", Ui.Violet);
+                yield return Row(r.Outcome == EditOutcome.Failed ? "\uE7BA" : "\uE7B3", LineFor(e),
+                    r.Outcome != EditOutcome.Failed
+                        ? $"{r.Count} placeholder{(r.Count == 1 ? "" : "s")} now stand where the data was in {r.App}. Undo puts it back."
+                        : "The control refused the edit; the data may still be in the field.",
+                    r.Outcome == EditOutcome.Failed ? Ui.Warning : Ui.Violet);
                 if (_assistant.CanUndo)
                     yield return IslandButton("Undo", "\uE7A7", UndoFix).M(top: 8);
                 yield break;

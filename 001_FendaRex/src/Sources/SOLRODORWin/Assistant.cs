@@ -159,7 +159,7 @@ internal sealed class Assistant : Observable {
             }
             return;
         }
-        if (_hideAt is { } at && now >= at) { _hideAt = null; if (Findings.Count == 0 && Insights.Count == 0) Hide(); }
+        if (_hideAt is { } at && now >= at) { _hideAt = null; if (Findings.Count == 0 && Insights.All(i => i.Kind == Insight.InsightKind.Readability)) Hide(); }
         var fingerprint = $"{field.Text.GetHashCode()}:{Settings.Spelling}:{Settings.Grammar}:{Settings.Style}:{Settings.Ignore.Count}";
         if (fingerprint != _lastCheckedFingerprint &&
             now - _lastChangeAt >= TimeSpan.FromMilliseconds(Settings.PauseMs)) {
@@ -281,11 +281,12 @@ internal sealed class Assistant : Observable {
         if (outcome == EditOutcome.Failed) {
             if (WholeRewriteOk(field)) {
                 outcome = await FieldBridge.SetText(expected, field, Settings.PasteFallback);
-                done = outcome == EditOutcome.Failed ? 0 : picks.Count;
+                done = outcome == EditOutcome.Failed ? done : picks.Count;
             }
-            else done = 0;
         }
         _appliedAt = DateTimeOffset.UtcNow;
+        // The edits written before one failed stay in the field: Undo takes them back.
+        if (outcome == EditOutcome.Failed && done > 0) { _undo = (field, before); CanUndo = true; }
         if (outcome != EditOutcome.Failed) {
             _undo = (field, before);
             CanUndo = true;
@@ -337,11 +338,12 @@ internal sealed class Assistant : Observable {
             if (result == EditOutcome.Pasted) outcome = EditOutcome.Pasted;
             done++;
         }
-        if (outcome == EditOutcome.Failed) {
+        if (outcome == EditOutcome.Failed && WholeRewriteOk(field)) {
             outcome = await FieldBridge.SetText(expected, field, Settings.PasteFallback);
-            done = outcome == EditOutcome.Failed ? 0 : edits.Count;
+            done = outcome == EditOutcome.Failed ? done : edits.Count;
         }
         _appliedAt = DateTimeOffset.UtcNow;
+        if (outcome == EditOutcome.Failed && done > 0) { _undo = (field, before); CanUndo = true; }
         if (outcome != EditOutcome.Failed) {
             _undo = (field, before);
             CanUndo = true;

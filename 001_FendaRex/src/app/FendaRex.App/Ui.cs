@@ -321,7 +321,7 @@ static class Ui
 
     public static Ellipse Dot(Brush b, double size = 8) => new() { Width = size, Height = size, Fill = b, VerticalAlignment = VerticalAlignment.Center };
 
-    public static void Copy(string text) => Bridge.SetClipboard(text);
+    public static bool Copy(string text) => Bridge.SetClipboard(text);
 
     public static void Live(FrameworkElement e)
         => System.Windows.Automation.AutomationProperties.SetLiveSetting(e, System.Windows.Automation.AutomationLiveSetting.Polite);

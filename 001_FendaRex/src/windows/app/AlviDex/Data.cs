@@ -81,7 +81,7 @@ internal sealed class ActivityLog
         lock (_lock)
         {
             items = [.. _queue.Take(200)];
-            _queue.Clear();
+            _queue.RemoveRange(0, items.Count);   // the rest waits for the next batch
             s = _settings;
             key = _apiKey;
         }

@@ -33,7 +33,7 @@ internal sealed class UpdateCenter : Observable
     public UpdatePhase Phase
     {
         get => _phase;
-        private set { Set(ref _phase, value); Raise(nameof(Line)); Raise(nameof(Action)); }
+        private set { if (value != UpdatePhase.Failed) _problem = null; Set(ref _phase, value); Raise(nameof(Line)); Raise(nameof(Action)); }
     }
 
     public AvailableUpdate? Update
@@ -93,7 +93,7 @@ internal sealed class UpdateCenter : Observable
         UpdatePhase.Ready => Kind switch
         {
             InstallKind.Portable => $"Version {Update!.Version} is downloaded beside this exe. Quit, replace the old file with the new one and start it.",
-            _ => $"Version {Update!.Version} is ready. Installing closes the app for a few seconds and starts it again; your settings and key stay.",
+            _ => _problem ?? $"Version {Update!.Version} is ready. Installing closes the app for a few seconds and starts it again; your settings and key stay.",
         },
         UpdatePhase.Installing => "Installing… the app will close and come back.",
         UpdatePhase.Failed => _problem ?? "The update did not complete.",

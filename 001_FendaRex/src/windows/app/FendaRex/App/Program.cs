@@ -33,7 +33,7 @@ internal static class Program
             using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
             pipe.Connect(timeout: 2000);
             using var writer = new StreamWriter(pipe);
-            writer.WriteLine(args.Length == 0 ? "solrodor://main" : string.Join(" ", args));
+            writer.WriteLine(args.Length == 0 ? "solrodor://main" : string.Join('\0', args));
         }
         catch (Exception ex) when (
             ex is IOException or TimeoutException or UnauthorizedAccessException) { }
@@ -54,7 +54,7 @@ internal static class Program
                 {
                     var current = line;
                     app.Dispatcher.Invoke(
-                        () => app.HandleArgs(current.Split(' ', StringSplitOptions.RemoveEmptyEntries)));
+                        () => app.HandleArgs(current.Split('\0', StringSplitOptions.RemoveEmptyEntries)));
                 }
             }
             catch (OperationCanceledException) { return; }
