@@ -1,8 +1,6 @@
 namespace AlviDex;
 
 
-/// # Authentication.swift
-///
 /// The GitHub device flow (RFC 8628): start it, display the code, poll the token
 /// endpoint, handle "not yet" / "slow down" / "finished".
 ///

@@ -29,7 +29,7 @@ public static class Brand
 
     public const string SupportFolder = "FendaRex\\win";
 
-    /// Where `managed.json` is read — `%ProgramData%\OpenSmartRoute\managed.json`.
+    /// Where `managed.json` is read — `%ProgramData%\FendaRex\managed.json`.
     public static string ManagedSettingsPath =>
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

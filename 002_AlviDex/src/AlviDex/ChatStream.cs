@@ -3,11 +3,9 @@ namespace AlviDex;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 
-/// # ChatStream.swift
-///
-/// Reading the router's event stream — GitHub's own `{type,path,data}` events plus
-/// the agent's thinking/progress.
-/// The wire envelope and the data-id convention live in `RouterApi.swift`.
+/// Reading the router's event stream: the answering target, the model's thinking,
+/// the answer text and the routing decision.
+/// The wire envelope is read in `PlatformClient.Chat`.
 public abstract record ChatEvent {
     protected ChatEvent(ChatEvent original) {
     }

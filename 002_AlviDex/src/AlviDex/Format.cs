@@ -4,8 +4,6 @@ using System;
 using System.Globalization;
 
 
-/// # Format.swift
-///
 /// Small presentation helpers, shared so the app and CLI agree.
 public static class Format {
     /// Format a dollars value.

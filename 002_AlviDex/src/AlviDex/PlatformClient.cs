@@ -120,7 +120,7 @@ public sealed class PlatformClient(Settings settings, string apiKey, HttpMessage
             Json.Num(o, "interval") ?? 5);
     }
 
-    /// <summary>Step 2 (called on the start's <see cref="DeviceCodeStart.Interval"/> cadence):
+    /// <summary>Step 2 (called on the start's <see cref="DeviceCodeStart.IntervalS"/> cadence):
     /// pending / slow down / denied / expired / approved. Any other failure counts as denied.</summary>
     public async Task<DevicePoll> PollDeviceFlow(string deviceCode, CancellationToken ct = default)
     {

@@ -3,11 +3,9 @@ namespace AlviDex;
 using System;
 using System.Net.Http;
 
-/// # PlatformError.swift
-///
-/// One error type the whole product speaks. Raw HTTP, SSE, and Keychain failures
+/// One error type the whole product speaks. Raw HTTP, SSE, and secret-store failures
 /// are classified into these cases at the client boundary, and the user-facing
-/// `Explanation` is what the screens render — never the raw error.
+/// message that `Explain` gives is what the screens render — never the raw error.
 ///
 /// Messages are sentence case and the action is a verb the user recognizes.
 /// Provider names come through verbatim, never translated.
@@ -53,7 +51,7 @@ public sealed class PlatformError : Exception {
         /// </summary>
         Api,
         /// <summary>
-        /// The feature needs an on-device OpenRouter key.
+        /// An on-premises router needs a plan that includes it.
         /// </summary>
         OnPremRequired,
         /// <summary>

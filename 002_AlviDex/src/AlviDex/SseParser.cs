@@ -5,10 +5,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-/// # SSEParser.swift
-///
-/// A minimal server-sent-events framer. The router streams `text/event-stream`; GitHub's
-/// event feeds aren't SSE at all (chunked JSON lines), so this is only for the chat routes.
+/// A minimal server-sent-events framer. The router streams `text/event-stream`
+/// on the chat route.
 ///
 /// We hand-roll it rather than pulling binary frames or dropping to a third party: the framing
 /// rules are tiny and well specified (https://html.spec.whatwg.org/multipage/server-sent-events.html).
