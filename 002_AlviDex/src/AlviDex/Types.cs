@@ -5,23 +5,4 @@ namespace AlviDex;
 /// pass through as-is and must not be rewritten.
 ///
 /// `null` and "not set" are the same thing on the wire until it says otherwise.
-public sealed record ConversationRef {
-    private readonly string _Id;
-
-    public ConversationRef(string Id) {
-        _Id = Id;
-    }
-
-    public string Id {
-        get {
-            return _Id;
-        }
-        init {
-            _Id = value;
-        }
-    }
-
-    public void Deconstruct(out string Id) {
-        Id = this.Id;
-    }
-}
+public sealed record ConversationRef(string Id);
