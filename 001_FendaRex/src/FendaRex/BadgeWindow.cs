@@ -183,10 +183,10 @@ sealed class BadgeWindow : Window
             head.Children.Add(Ui.Text("· " + ff.App.Name, 12, brush: Ui.Secondary).M(4, 0, 0, 0));
         var more = Ui.IconButton("\uE712", "More", () => { });
         var moreMenu = new ContextMenu();
-        if (_a.Field is { } app)
+        if (_a.Field is { } focused)
         {
-            moreMenu.Items.Add(MenuItem("Never check " + app.App.Name,
-                () => _a.SetAppRule(app.App.Name, false)));
+            moreMenu.Items.Add(MenuItem("Never check " + focused.App.Name,
+                () => _a.SetAppRule(focused.App.Name, false)));
         }
         moreMenu.Items.Add(MenuItem("Writing settings…", () =>
             App.Current?.ShowSettings("writing")));

@@ -388,7 +388,7 @@ sealed class IslandWindow : Window
                 var acts = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
                 acts.Children.Add(IslandButton("Copy answer", "\uE8C8", delegate { if (Ui.Copy(_bar.Session.LastAnswer?.Content ?? done.Preview)) IslandCenter.Shared.Post(new IslandEvent.Notice("Copied", "\uE8C8")); }));
                 if (_bar.FrontApp is { Kind: not AppKind.None } target)
-                    acts.Children.Add(IslandButton("Paste into " + target.Name, "\uE77F", PasteAnswer_, prominent: true).M(left: 8));
+                    acts.Children.Add(IslandButton("Paste into " + target.Name, "\uE77F", PasteAnswer, prominent: true).M(left: 8));
                 yield return acts;
                 yield break;
 
@@ -484,10 +484,10 @@ sealed class IslandWindow : Window
         var text = new StackPanel();
         // A long decision trail ("Answering with Router v1.3 (coding)") ran off
         // the card edge; it may take two lines under a larger headline.
-        var title_ = White(title, 13, FontWeights.SemiBold);
-        title_.TextWrapping = TextWrapping.Wrap;
-        title_.MaxHeight = 40;
-        text.Children.Add(title_);
+        var heading = White(title, 13, FontWeights.SemiBold);
+        heading.TextWrapping = TextWrapping.Wrap;
+        heading.MaxHeight = 40;
+        text.Children.Add(heading);
         if (detail.Length > 0)
         {
             var more = White(detail, 11, opacity: 0.7);
@@ -523,10 +523,10 @@ sealed class IslandWindow : Window
         button.Template.VisualTree.SetValue(Border.CornerRadiusProperty, new CornerRadius(10));
         button.Template.VisualTree.SetValue(Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(Button.BackgroundProperty));
         button.Template.VisualTree.SetValue(Border.PaddingProperty, new System.Windows.TemplateBindingExtension(Button.PaddingProperty));
-        var content_ = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
-        content_.SetValue(FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-        content_.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        button.Template.VisualTree.AppendChild(content_);
+        var presenter = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
+        presenter.SetValue(FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+        presenter.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        button.Template.VisualTree.AppendChild(presenter);
         if (tip is not null)
             button.ToolTip = tip;
         AutomationProperties.SetName(button, text.Length > 0 ? text : tip ?? "Button");
@@ -537,7 +537,7 @@ sealed class IslandWindow : Window
 
     // -- Actions ------------------------------------------------------------
 
-    void PasteAnswer_()
+    void PasteAnswer()
     {
         _bar.PasteAnswer();
         Dismiss();

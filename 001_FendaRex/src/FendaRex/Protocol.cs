@@ -11,12 +11,12 @@ internal static class Protocol
 {
     public static void Register()
     {
-        const string base_ = @"Software\Classes\solrodor";
+        const string classKey = @"Software\Classes\solrodor";
         var exe = Environment.ProcessPath;
         if (exe is null) return;
         try
         {
-            using var root = Registry.CurrentUser.CreateSubKey(base_);
+            using var root = Registry.CurrentUser.CreateSubKey(classKey);
             using var command = root.OpenSubKey(@"shell\open\command");
             var existing = command?.GetValue(null) as string;
             if (existing is { Length: > 0 })
