@@ -116,7 +116,7 @@ internal sealed class Assistant : Observable {
         if (f.Role == "ComboBox") return (false, "not a text field");
         if (!f.IsTextControl) return (false, "not a text field (" + f.Role + ")");
         if (BoxNames.IsMatch(f.Name) && f.Text.Length < 200) return (false, "address or search box");
-        float len = Math.Max(f.Text.Length, f.Chars);
+        var len = Math.Max(f.Text.Length, f.Chars);
         if (len > MaxChars) return (false, "too long");
         if (f.Text.Trim().Length < MinChars) return (false, "too short");
         if (JustUrl.IsMatch(f.Text)) return (false, "a URL");

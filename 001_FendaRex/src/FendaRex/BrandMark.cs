@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using AlviDex;
 
 namespace FendaRex;
 
@@ -17,10 +18,10 @@ internal static class BrandMark
     // the one drawing the renderings share, drawn in the 512px design
     public static DrawingGroup Drawing(Brush? mono = null)
     {
-        var routeTop = mono ?? Gradient(0x2563EB, 0x7C3AED, new Point(180, 80), new Point(332, 432));
-        var aiGlow = mono ?? Gradient(0x3B82F6, 0x0D9488, new Point(200, 256), new Point(401.9, 157.6));
-        var centerGlow = mono ?? Gradient(0x3B82F6, 0x2563EB, new Point(200, 256), new Point(432, 256));
-        var appGlow = mono ?? Gradient(0x3B82F6, 0x7C3AED, new Point(200, 256), new Point(401.9, 354.4));
+        var routeTop = mono ?? Gradient(BrandColor.LogoBlue, BrandColor.LogoViolet, new Point(180, 80), new Point(332, 432));
+        var aiGlow = mono ?? Gradient(BrandColor.LogoRoute, BrandColor.LogoTeal, new Point(200, 256), new Point(401.9, 157.6));
+        var centerGlow = mono ?? Gradient(BrandColor.LogoRoute, BrandColor.LogoBlue, new Point(200, 256), new Point(432, 256));
+        var appGlow = mono ?? Gradient(BrandColor.LogoRoute, BrandColor.LogoViolet, new Point(200, 256), new Point(401.9, 354.4));
 
         var group = new DrawingGroup();
         // hit target, otherwise the image has no render size and draws nothing
@@ -30,7 +31,7 @@ internal static class BrandMark
         group.Children.Add(Stroke(RouteTop, aiGlow, 18));
         group.Children.Add(Stroke(RouteMid, centerGlow, 18));
         group.Children.Add(Stroke(RouteBot, appGlow, 18));
-        (double x, double y, uint hex)[] ends = [(401.9, 157.6, 0x0D9488), (432, 256, 0x2563EB), (401.9, 354.4, 0x7C3AED)];
+        (double x, double y, uint hex)[] ends = [(401.9, 157.6, BrandColor.LogoTeal), (432, 256, BrandColor.LogoBlue), (401.9, 354.4, BrandColor.LogoViolet)];
         foreach (var (x, y, hex) in ends)
         {
             var end = mono ?? Solid(hex);
@@ -54,7 +55,7 @@ internal static class BrandMark
     // the mark rendered in one colour at icon size
     public static System.Drawing.Icon TrayIcon(bool dark, int size = 32)
     {
-        var mono = dark ? Brushes.White : new SolidColorBrush(Color.FromRgb(0x14, 0x14, 0x13));
+        var mono = dark ? Brushes.White : new SolidColorBrush(Theme.Rgb(BrandColor.Ink.Light));
         var visual = new DrawingVisual();
         using (var dc = visual.RenderOpen())
         {

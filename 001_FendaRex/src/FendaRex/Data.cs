@@ -63,7 +63,7 @@ internal sealed class ActivityLog
             if (!_settings.LogActivity || _apiKey is null) return;
             var record = new JsonObject
             {
-                ["ts"] = (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0,
+                ["ts"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0,
                 ["kind"] = kind,
             };
             foreach (var (key, value) in facts)

@@ -308,7 +308,7 @@ internal sealed class SettingsWindow : Window
         var panel = new StackPanel();
         var fellBack = _hotkeys.FellBack || _hotkeys.Active is null;
         panel.Children.Add(Ui.Section("Command bar",
-            Ui.SettingRow("Shortcut", fellBack ? $"Another program holds that key; the bar answers to {Hotkey.Named("ctrl-alt-space").Label} instead." : "Opens the bar over whatever you are doing.",
+            Ui.SettingRow("Shortcut", fellBack ? $"Another program holds that key; the bar answers to {Hotkey.Named(Hotkey.FallbackPreset).Label} instead." : "Opens the bar over whatever you are doing.",
                 Ui.Combo(Hotkey.Presets.Select(h => (h.Label, h.Preset)), s.Shortcut, v => _model.Update(x => x.Shortcut = v), 170), false),
             Ui.SettingRow("Prefer", "What the router optimises for; the bar's menu changes it too.",
                 Ui.Combo(Objective.Presets.Select(p => (p.Label, p.Label)), s.Objective.PresetLabel, l =>

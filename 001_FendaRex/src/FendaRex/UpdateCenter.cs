@@ -55,13 +55,13 @@ internal sealed class UpdateCenter : Observable
     public static string Arch => Updates.Arch(RuntimeInformation.ProcessArchitecture);
 
     /// Off when the feed is "off", and for a development build on the default site.
-    public bool Enabled => _feed != "off" && (Brand.Version != "dev" || _feed != "https://updates.example");
+    public bool Enabled => _feed != "off" && (Brand.Version != "dev" || _feed != Updates.DefaultFeed);
 
     public UpdateCenter(AppModel model, string? feed = null)
     {
         _model = model;
         var set = Environment.GetEnvironmentVariable("SOLRODOR_WIN_UPDATE_URL");
-        _feed = feed ?? (string.IsNullOrWhiteSpace(set) ? "https://updates.example" : set.Trim());
+        _feed = feed ?? (string.IsNullOrWhiteSpace(set) ? Updates.DefaultFeed : set.Trim());
         Kind = DetectKind();
         _daily.Tick += (_, _) => { if (_model.Settings.AutoUpdate) _ = Check(); };
     }
@@ -198,7 +198,7 @@ internal sealed class UpdateCenter : Observable
             Directory.CreateDirectory(dir);
             using var http = new HttpClient();
             http.Timeout = TimeSpan.FromMinutes(30);
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("desktop-win/" + Brand.Version);
+            http.DefaultRequestHeaders.UserAgent.ParseAdd(Brand.ClientApp + "/" + Brand.Version);
 
             using var response = await http.GetAsync(u.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cts.Token);
             response.EnsureSuccessStatusCode();

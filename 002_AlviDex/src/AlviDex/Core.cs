@@ -118,7 +118,7 @@ public sealed class Store
         if (managedKeys.Contains("attachClipboard")) toWrite.AttachClipboard = personal.AttachClipboard;
         if (managedKeys.Contains("assistEnabled")) toWrite.Assist.Enabled = personal.Assist.Enabled;
         if (managedKeys.Contains("autoUpdate")) toWrite.AutoUpdate = personal.AutoUpdate;
-        toWrite.SchemaVersion = 1;
+        toWrite.SchemaVersion = Settings.CurrentSchemaVersion;
         lock (_gate) WriteJson(toWrite.ToJson(), SettingsFile);
     }
 

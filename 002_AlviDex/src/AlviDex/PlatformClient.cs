@@ -40,7 +40,7 @@ public sealed class PlatformClient(Settings settings, string apiKey, HttpMessage
     {
         var headers = new Dictionary<string, string>
         {
-            ["X-SOLRODOR-App"] = "desktop-win",
+            ["X-SOLRODOR-App"] = Brand.ClientApp,
             ["X-Request-Id"] = RandomHex(16),
             ["traceparent"] = $"00-{RandomHex(16)}-{RandomHex(8)}-01",
         };
@@ -302,7 +302,7 @@ public sealed class PlatformClient(Settings settings, string apiKey, HttpMessage
             JsonNode? data = null;
             try { data = raw.Length > 0 ? JsonNode.Parse(raw) : null; } catch (JsonException) { }
             var detail = Json.Obj(data)["detail"];
-            var message = detail is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.String
+            var message = detail is JsonValue v && v.GetValueKind() == JsonValueKind.String
                 ? v.GetValue<string>()
                 : Json.Str(Json.Obj(detail), "message") ?? $"The router answered {(int)response.StatusCode}.";
             throw PlatformError.ForStatus((int)response.StatusCode, message, requestId);

@@ -17,7 +17,7 @@ public sealed record Settings
     public Objective Objective { get; set; } = Objective.Balanced;
 
     /// <summary>Canonical hotkey name.</summary>
-    public string Shortcut { get; set; } = "ctrl-shift-space";
+    public string Shortcut { get; set; } = Hotkey.DefaultPreset;
 
     /// <summary>Offer the clipboard as optional context.</summary>
     public bool AttachClipboard { get; set; }
