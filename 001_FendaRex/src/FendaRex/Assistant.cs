@@ -269,27 +269,9 @@ internal sealed class Assistant : Observable {
         if (field is null || picks.Count == 0) return;
         var before = field.Text;
         var expected = Writing.Apply(before, picks);
-        var outcome = EditOutcome.Written;
-        var done = 0;
-        foreach (var pick in picks.Where(x => x.Replacement != null).OrderByDescending(x => x.Start)) {
-            var result = await FieldBridge.Replace(field, pick.Start, pick.End - pick.Start, pick.Original,
-                pick.Replacement, Settings.PasteFallback);
-            if (result == EditOutcome.Failed) { outcome = EditOutcome.Failed; break; }
-            if (result == EditOutcome.Pasted) outcome = EditOutcome.Pasted;
-            done++;
-        }
-        if (outcome == EditOutcome.Failed) {
-            if (WholeRewriteOk(field)) {
-                outcome = await FieldBridge.SetText(expected, field, Settings.PasteFallback);
-                done = outcome == EditOutcome.Failed ? done : picks.Count;
-            }
-        }
-        _appliedAt = DateTimeOffset.UtcNow;
-        // The edits written before one failed stay in the field: Undo takes them back.
-        if (outcome == EditOutcome.Failed && done > 0) { _undo = (field, before); CanUndo = true; }
+        var (outcome, done) = await Write(field, before, expected, picks.Where(x => x.Replacement != null)
+            .Select(p => new TextEdit(p.Start, p.End, p.Original, p.Replacement)).ToList());
         if (outcome != EditOutcome.Failed) {
-            _undo = (field, before);
-            CanUndo = true;
             _lastText = expected;
             field.Text = expected;
             var ids = picks.Select(p => p.Id).ToHashSet();
@@ -329,6 +311,26 @@ internal sealed class Assistant : Observable {
         var edits = AlviDex.Insights.RedactionEdits(before, types.ToList());
         if (edits.Count == 0) return;
         var expected = AlviDex.Insights.Apply(before, edits);
+        var (outcome, done) = await Write(field, before, expected, edits);
+        if (outcome != EditOutcome.Failed) {
+            _lastText = expected;
+            field.Text = expected;
+            Insights = Insights.Where(i => i.Id != insight.Id).ToList();
+            Findings = [];
+            _lastCheckedFingerprint = "";
+            _lastChangeAt = DateTimeOffset.UtcNow;
+            Model.Activity.Track("redaction", ("site", AppKinds.Key(field.App.Kind)), ("n", done));
+        }
+        Current = new Status.Applied(outcome, done, false);
+        _hideAt = DateTimeOffset.UtcNow + CleanLinger;
+        Diagnostic = $"redacted {done} ({outcome.ToString().ToLowerInvariant()}) in {field.App.Name}";
+        IslandCenter.Shared.Post(new IslandEvent.Redacted(done, field.App.Name, outcome));
+    }
+
+    /// <summary>Writes the edits into the field right to left. When one fails and the control may take
+    /// the whole text, writes <paramref name="expected"/> instead. Anything written can be undone.</summary>
+    private async Task<(EditOutcome Outcome, int Done)> Write(FocusedField field, string before, string expected,
+        List<TextEdit> edits) {
         var outcome = EditOutcome.Written;
         var done = 0;
         foreach (var edit in edits.OrderByDescending(x => x.Start)) {
@@ -343,22 +345,9 @@ internal sealed class Assistant : Observable {
             done = outcome == EditOutcome.Failed ? done : edits.Count;
         }
         _appliedAt = DateTimeOffset.UtcNow;
-        if (outcome == EditOutcome.Failed && done > 0) { _undo = (field, before); CanUndo = true; }
-        if (outcome != EditOutcome.Failed) {
-            _undo = (field, before);
-            CanUndo = true;
-            _lastText = expected;
-            field.Text = expected;
-            Insights = Insights.Where(i => i.Id != insight.Id).ToList();
-            Findings = [];
-            _lastCheckedFingerprint = "";
-            _lastChangeAt = DateTimeOffset.UtcNow;
-            Model.Activity.Track("redaction", ("site", AppKinds.Key(field.App.Kind)), ("n", done));
-        }
-        Current = new Status.Applied(outcome, done, false);
-        _hideAt = DateTimeOffset.UtcNow + CleanLinger;
-        Diagnostic = $"redacted {done} ({outcome.ToString().ToLowerInvariant()}) in {field.App.Name}";
-        IslandCenter.Shared.Post(new IslandEvent.Redacted(done, field.App.Name, outcome));
+        // The edits written before one failed stay in the field: Undo takes them back.
+        if (outcome != EditOutcome.Failed || done > 0) { _undo = (field, before); CanUndo = true; }
+        return (outcome, done);
     }
 
     private void Ask(string prompt) {
